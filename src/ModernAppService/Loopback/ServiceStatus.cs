@@ -1,0 +1,8 @@
+namespace ModernAppService.Loopback
+{
+    public enum ServiceStatus
+    {
+        Stopped,
+        Running
+    }
+}
