@@ -346,7 +346,7 @@ namespace TalroZa.SellOut
 
                             // Images go into the per-user isolated store under an Image folder,
                             // and that folder is created on first use.
-                            IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForApplication();
+                            IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForAssembly();
                             if (!userStore.DirectoryExists("Image"))
                             {
                                 userStore.CreateDirectory("Image");
