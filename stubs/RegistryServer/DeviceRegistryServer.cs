@@ -56,11 +56,6 @@ namespace RegistryServer
             }) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            listener.Close();
-        }
-
         private void Handle(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
@@ -73,8 +68,9 @@ namespace RegistryServer
             }
             auth.TryGetValue("consumer_id", out string consumerId);
             auth.TryGetValue("access_token", out string token);
+            auth.TryGetValue("signature", out string signature);
 
-            string code = Answer(context.Response, request.HttpMethod, path, body, consumerId, token, auth);
+            string code = Answer(context.Response, request.HttpMethod, path, body, consumerId, token, signature);
             string line = request.HttpMethod + " " + path + " consumer_id=" + consumerId + " -> " + code;
             Lines.Add(line);
             Console.WriteLine(line);
@@ -83,7 +79,7 @@ namespace RegistryServer
         /// <summary>
         /// Writes the answer and returns its code, "0" for a deviceHeartbeatConfVO.
         /// </summary>
-        private string Answer(HttpListenerResponse response, string method, string path, string body, string consumerId, string token, Dictionary<string, string> auth)
+        private string Answer(HttpListenerResponse response, string method, string path, string body, string consumerId, string token, string signature)
         {
             bool register = method == "POST" && path == "/api/v1/device";
             bool heartbeat = method == "PUT" && path == "/api/v1/device/heartbeat";
@@ -97,7 +93,6 @@ namespace RegistryServer
             string uniqueNumber = (string)deviceVO.Element("uniqueNumber");
             if (string.IsNullOrEmpty(consumerId) || consumerId != uniqueNumber) { return Error(response, 400, "AUTH_1100", "Invalid device_id value"); }
 
-            auth.TryGetValue("signature", out string signature);
             if (signature != SellOutSecuUtil.GetSignature(ServerId, ServerSecret, consumerId, path, body, token)) { return Error(response, 401, "AUTH_2000", "Invalid access_token"); }
 
             if (token == null || !tokens.TryGetValue(token, out string owner) || owner != consumerId)
