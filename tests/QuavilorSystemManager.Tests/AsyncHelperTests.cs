@@ -39,7 +39,8 @@ namespace QuavilorSystemManager.Tests
                 if (store.FileExists("Image/42.jpg")) { store.DeleteFile("Image/42.jpg"); }
                 string uri = http.Url + "/image/42";
 
-                Assert.Equal("42", await AsyncHelper.Instance.HttpGetFileAsync(uri, "42"));
+                // Each download gives its connection back, or the third finds none free.
+                for (int i = 0; i < 3; i++) { Assert.Equal("42", await AsyncHelper.Instance.HttpGetFileAsync(uri, "42")); }
                 Assert.Equal(uri, http.Authorization);
                 using (StreamReader reader = new StreamReader(store.OpenFile("Image/42.jpg", FileMode.Open)))
                 {

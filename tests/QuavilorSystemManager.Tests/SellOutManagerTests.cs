@@ -50,7 +50,7 @@ namespace QuavilorSystemManager.Tests
         }
 
         [Fact]
-        public void TryAddDevice_SendsADueHeartBeatAndStoresTheNext()
+        public async Task TryAddDevice_SendsADueHeartBeatAndStoresTheNext()
         {
             lock (server) { server.Devices[TestRegistry.MachineGuid] = new System.Xml.Linq.XElement("deviceVO"); server.Heartbeats.Clear(); }
             TestRegistry.Set(TestRegistry.Settings, "IsAdded", "20260101_" + TestRegistry.MachineGuid.GetHashCode());
@@ -60,6 +60,13 @@ namespace QuavilorSystemManager.Tests
 
             Assert.True(Poll(() => StoredTime("HeartBeat") > DateTime.UtcNow));
             lock (server) { Assert.Equal(new[] { TestRegistry.MachineGuid }, server.Heartbeats); }
+
+            // Each answer gives its connection back, or a later heartbeat finds none free.
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal("AUTH_2001", (await SellOutManager.Instance.AddDevice(null, true)).resultCode);
+                Assert.Equal("0", (await SellOutManager.Instance.AddDevice(null, true)).resultCode);
+            }
         }
 
         [Fact]

@@ -34,6 +34,7 @@ namespace QuavilorSystemManager.Tests
             Authorization = context.Request.Headers["Authorization"];
             byte[] bytes = Encoding.UTF8.GetBytes(Body);
             context.Response.StatusCode = Status;
+            context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
         }

@@ -60,8 +60,10 @@ namespace TalroZa.SellOut
 
                                 if (httpResponse != null)
                                 {
-                                    StreamReader sr = new StreamReader((httpResponse.GetResponseStream()));
-                                    retVal.szResponse = sr.ReadToEnd();
+                                    using (StreamReader sr = new StreamReader((httpResponse.GetResponseStream())))
+                                    {
+                                        retVal.szResponse = sr.ReadToEnd();
+                                    }
 
                                     // Success means the body contains the heartbeat config element
                                     // name. A 200 reply without it still counts as an error.
@@ -107,8 +109,10 @@ namespace TalroZa.SellOut
                                             SellOutManager.Instance.Access_Torken = errResp.Headers["access_token"];
                                         }
 
-                                        StreamReader sr = new StreamReader((errResp.GetResponseStream()));
-                                        retVal.szResponse = sr.ReadToEnd();
+                                        using (StreamReader sr = new StreamReader((errResp.GetResponseStream())))
+                                        {
+                                            retVal.szResponse = sr.ReadToEnd();
+                                        }
                                     }
                                 }
                                 else
@@ -154,8 +158,10 @@ namespace TalroZa.SellOut
                                     SellOutManager.Instance.Access_Torken = errResp.Headers["access_token"];
                                 }
 
-                                StreamReader sr = new StreamReader((errResp.GetResponseStream()));
-                                retVal.szResponse = sr.ReadToEnd();
+                                using (StreamReader sr = new StreamReader((errResp.GetResponseStream())))
+                                {
+                                    retVal.szResponse = sr.ReadToEnd();
+                                }
                             }
                         }
                         else
@@ -342,32 +348,31 @@ namespace TalroZa.SellOut
                         try
                         {
                             httpResponse = (HttpWebResponse)httpRequest.EndGetResponse(r);
-                            Stream stream = httpResponse.GetResponseStream();
-
-                            // Images go into the per-user isolated store under an Image folder,
-                            // and that folder is created on first use.
-                            IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForAssembly();
-                            if (!userStore.DirectoryExists("Image"))
+                            using (Stream stream = httpResponse.GetResponseStream())
                             {
-                                userStore.CreateDirectory("Image");
+                                // Images go into the per-user isolated store under an Image folder,
+                                // and that folder is created on first use.
+                                IsolatedStorageFile userStore = IsolatedStorageFile.GetUserStoreForAssembly();
+                                if (!userStore.DirectoryExists("Image"))
+                                {
+                                    userStore.CreateDirectory("Image");
+                                }
+
+                                // FileMode.Create overwrites any earlier image with the same
+                                // releaseID. For example, releaseID "42" is stored as \Image\42.jpg.
+                                // The file stream is closed even when the copy fails midway.
+                                using (IsolatedStorageFileStream isolatedStream = new IsolatedStorageFileStream(String.Format("\\Image\\" + releaseID + ".jpg"), FileMode.Create, userStore))
+                                {
+                                    stream.CopyTo(isolatedStream);
+                                }
                             }
-
-                            // FileMode.Create overwrites any earlier image with the same
-                            // releaseID. For example, releaseID "42" is stored as \Image\42.jpg.
-                            IsolatedStorageFileStream isolatedStream = new IsolatedStorageFileStream(String.Format("\\Image\\" + releaseID + ".jpg"), FileMode.Create, userStore);
-                            stream.CopyTo(isolatedStream);
-
-
-                            // close the file stream 
-                            isolatedStream.Close();
-                            isolatedStream.Dispose();
                         }
                         catch (Exception ex)
                         {
-                            // Download or storage failures are only logged. The method still
-                            // returns releaseID, so a non-null result does not prove the file was
-                            // written.
+                            // A download or storage failure is logged and makes the method
+                            // return null, so a non-null result means the file was written.
                             LogManagerNameSpace.LogManager.Instance.Log("HttpGetFileAsync - " + ex.Message);
+                            retVal.IsError = true;
                         }
                         allDone.Set();
                     }, httpRequest);//비동기 호출 Async
@@ -376,13 +381,12 @@ namespace TalroZa.SellOut
 
                 });
 
-                return releaseID;
+                return retVal.IsError ? null : releaseID;
 
             }
             catch (Exception)
             {
-                // null comes back only when the Task itself fails. Errors inside the callback are
-                // swallowed above.
+                // null also comes back when the Task itself fails.
                 return null;
             }
         }

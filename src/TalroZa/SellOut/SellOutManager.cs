@@ -389,9 +389,9 @@ namespace TalroZa.SellOut
                     TimeSpan timeSpan = heartBeat - DateTime.UtcNow;
 
                     // System.Timers.Timer accepts an interval above 0 and up to Int32.MaxValue
-                    // milliseconds, about 24.8 days. A longer wait throws, the catch below logs
-                    // it, and no heartbeat is scheduled.
-                    Timer timer = new Timer(timeSpan.TotalMilliseconds);
+                    // milliseconds, about 24.8 days. A longer wait is taken in steps of that size:
+                    // HeartBeatTimer_Elapsed comes back here and sends once the time is due.
+                    Timer timer = new Timer(Math.Min(timeSpan.TotalMilliseconds, int.MaxValue));
                     // Fires once. The next heartbeat is scheduled again from the server's reply.
                     timer.AutoReset = false;
                     timer.Elapsed += new ElapsedEventHandler(HeartBeatTimer_Elapsed);
@@ -412,7 +412,7 @@ namespace TalroZa.SellOut
                 LogManager.Instance.Log("SellOutManager - HeartBeatTimer_Elapsed");
                 Timer timer = (sender as Timer);
                 timer.Stop();
-                TryAddDevice(true);
+                StartHeartBeat();
             }
             catch (Exception ex)
             {
@@ -562,21 +562,15 @@ namespace TalroZa.SellOut
                         // root.
                         xmlSerializer.Serialize(xmlWriter, deviceVO, new XmlSerializerNamespaces(new[] { XmlQualifiedName.Empty }));
                         requestBody = textWriter.ToString();
-
-                        // Request Body
-                        byte[] byteRequest = Encoding.UTF8.GetBytes(requestBody);
-                        // GetRequestStream opens the connection. A failure here or while building
-                        // the request is caught below and returned as "9000".
-                        Stream stream = httpRequest.GetRequestStream();
-                        stream.Write(byteRequest, 0, byteRequest.Length);
-                        stream.Close();
                     }
                 }
 
                 // Request Head
+                // The header is set before the body is written, since a request's headers cannot
+                // change once its stream is open.
                 string guid = SellOutSecuUtil.GetSignature(SellOutInfo.serverId, SellOutInfo.serverSecret, deviceVO.uniqueNumber, requestUrl, requestBody, Access_Torken);
-                // The signature above covers the path without the host, the exact body already
-                // written, and the token. The body must not change after signing. The header
+                // The signature above covers the path without the host, the exact body written
+                // below, and the token. The body must not change after signing. The header
                 // includes access_token only when the token is non-empty.
                 if (string.IsNullOrEmpty(Access_Torken))
                 {
@@ -589,6 +583,15 @@ namespace TalroZa.SellOut
                 // The token is used for one request only: it is cleared as soon as the header is
                 // built, and again on success.
                 Access_Torken = "";
+
+                // Request Body
+                byte[] byteRequest = Encoding.UTF8.GetBytes(requestBody);
+                // GetRequestStream opens the connection. A failure here or while building
+                // the request is caught below and returned as "9000".
+                using (Stream stream = httpRequest.GetRequestStream())
+                {
+                    stream.Write(byteRequest, 0, byteRequest.Length);
+                }
 
                 #endregion
 
