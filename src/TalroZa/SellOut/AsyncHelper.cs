@@ -77,7 +77,7 @@ namespace TalroZa.SellOut
                                     }
 
                                     // Sub 24 - 시스템 서비스에서도 Access Token 받아와서 사용
-                                    SellOutManager.Instance.Access_Torken = httpResponse.Headers["access_token"];
+                                    SellOutManager.Instance.Access_Token = httpResponse.Headers["access_token"];
                                     // Setting the event here fires early, but the unconditional
                                     // Set after the catch blocks is what releases the wait on
                                     // every path.
@@ -106,7 +106,7 @@ namespace TalroZa.SellOut
                                         // Sub 24 - 시스템 서비스에서도 Access Token 받아와서 사용
                                         if (errResp.Headers["access_token"] != null)
                                         {
-                                            SellOutManager.Instance.Access_Torken = errResp.Headers["access_token"];
+                                            SellOutManager.Instance.Access_Token = errResp.Headers["access_token"];
                                         }
 
                                         using (StreamReader sr = new StreamReader((errResp.GetResponseStream())))
@@ -137,15 +137,15 @@ namespace TalroZa.SellOut
                         allDone.WaitOne();
 
                     }
-                    catch (WebException errValidAccount)
+                    catch (WebException webEx)
                     {
-                        LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - WebException2 = " + errValidAccount.Message);
+                        LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - WebException2 = " + webEx.Message);
                         retVal.IsError = true;
                         
-                        retVal.ErrorMessage = errValidAccount.Message.ToString();
-                        if (errValidAccount.Response != null)
+                        retVal.ErrorMessage = webEx.Message.ToString();
+                        if (webEx.Response != null)
                         {
-                            HttpWebResponse errResp = errValidAccount.Response as HttpWebResponse;
+                            HttpWebResponse errResp = webEx.Response as HttpWebResponse;
                             if (errResp != null)
                             {
                                 LogManagerNameSpace.LogManager.Instance.Log(
@@ -155,7 +155,7 @@ namespace TalroZa.SellOut
                                 // Sub 24 - 시스템 서비스에서도 Access Token 받아와서 사용
                                 if (errResp.Headers["access_token"] != null)
                                 {
-                                    SellOutManager.Instance.Access_Torken = errResp.Headers["access_token"];
+                                    SellOutManager.Instance.Access_Token = errResp.Headers["access_token"];
                                 }
 
                                 using (StreamReader sr = new StreamReader((errResp.GetResponseStream())))

@@ -35,7 +35,7 @@ namespace TalroZa.SellOut
         /// When non-empty, it is added to the next request's header and signature, then cleared by
         /// AddDevice.
         /// </summary>
-        public string Access_Torken = "";
+        public string Access_Token = "";
 
         /// <summary>
         /// Gates run in this order: setup complete, EULA present, EULA accepted (or the update
@@ -568,21 +568,21 @@ namespace TalroZa.SellOut
                 // Request Head
                 // The header is set before the body is written, since a request's headers cannot
                 // change once its stream is open.
-                string guid = SellOutSecuUtil.GetSignature(SellOutInfo.serverId, SellOutInfo.serverSecret, deviceVO.uniqueNumber, requestUrl, requestBody, Access_Torken);
+                string signature = SellOutSecuUtil.GetSignature(SellOutInfo.serverId, SellOutInfo.serverSecret, deviceVO.uniqueNumber, requestUrl, requestBody, Access_Token);
                 // The signature above covers the path without the host, the exact body written
                 // below, and the token. The body must not change after signing. The header
                 // includes access_token only when the token is non-empty.
-                if (string.IsNullOrEmpty(Access_Torken))
+                if (string.IsNullOrEmpty(Access_Token))
                 {
-                    httpRequest.Headers[HttpRequestHeader.Authorization] = $"consumer_id=\"{deviceVO.uniqueNumber}\", signature=\"{guid}\"";
+                    httpRequest.Headers[HttpRequestHeader.Authorization] = $"consumer_id=\"{deviceVO.uniqueNumber}\", signature=\"{signature}\"";
                 }
                 else
                 {
-                    httpRequest.Headers[HttpRequestHeader.Authorization] = $"consumer_id=\"{deviceVO.uniqueNumber}\", access_token=\"{Access_Torken}\", signature=\"{guid}\"";
+                    httpRequest.Headers[HttpRequestHeader.Authorization] = $"consumer_id=\"{deviceVO.uniqueNumber}\", access_token=\"{Access_Token}\", signature=\"{signature}\"";
                 }
                 // The token is used for one request only: it is cleared as soon as the header is
                 // built, and again on success.
-                Access_Torken = "";
+                Access_Token = "";
 
                 // Request Body
                 byte[] byteRequest = Encoding.UTF8.GetBytes(requestBody);
@@ -630,7 +630,7 @@ namespace TalroZa.SellOut
                         LogManager.Instance.Log("SellOutManager - GetResponsePostAsync - timeRangeFrom = " + deviceHeartbeatConfVO.timeRangeFrom);
                         string[] timeRangeFrom = deviceHeartbeatConfVO.timeRangeFrom.Split(':');
                         int hourRangeFrom = int.Parse(timeRangeFrom[0]);
-                        int mintuRangeFrom = int.Parse(timeRangeFrom[1]);
+                        int minuteRangeFrom = int.Parse(timeRangeFrom[1]);
 
                         DateTime nextTime = DateTime.UtcNow;
                         // Worked example: cycle "7", timeRangeFrom "02:30", now 14:45:20 UTC on
@@ -639,7 +639,7 @@ namespace TalroZa.SellOut
                         // The seconds are dropped when the time is stored.
                         nextTime = nextTime.AddDays(int.Parse(deviceHeartbeatConfVO.cycle));
                         nextTime = nextTime.AddHours(hourRangeFrom - nextTime.Hour);
-                        nextTime = nextTime.AddMinutes(mintuRangeFrom - nextTime.Minute);
+                        nextTime = nextTime.AddMinutes(minuteRangeFrom - nextTime.Minute);
 
                         Random random = new Random(DateTime.UtcNow.Millisecond);
                         if (deviceHeartbeatConfVO.timeRangeTo != null)
@@ -651,10 +651,10 @@ namespace TalroZa.SellOut
                             // end is before the start, the bound is negative, Random.Next throws,
                             // and the catch returns "7004" with no heartbeat stored.
                             int hourRangeTo = int.Parse(timeRangeTo[0]) - hourRangeFrom;
-                            int mintuRangeTo = int.Parse(timeRangeTo[1]) - mintuRangeFrom;
-                            mintuRangeTo += hourRangeTo * 60;
-                            int randomValue = random.Next(0, mintuRangeTo);
-                            LogManager.Instance.Log("SellOutManager - GetResponsePostAsync - randomValue = " + randomValue + " (0~" + mintuRangeTo + ")");
+                            int minuteRangeTo = int.Parse(timeRangeTo[1]) - minuteRangeFrom;
+                            minuteRangeTo += hourRangeTo * 60;
+                            int randomValue = random.Next(0, minuteRangeTo);
+                            LogManager.Instance.Log("SellOutManager - GetResponsePostAsync - randomValue = " + randomValue + " (0~" + minuteRangeTo + ")");
                             nextTime = nextTime.AddMinutes(randomValue);
                         }
                         else
@@ -673,21 +673,21 @@ namespace TalroZa.SellOut
                         LogManager.Instance.Log("SellOutManager - GetResponsePostAsync - timeRangeFrom == null");
                         // Without timeRangeFrom, the next heartbeat is exactly cycle days from
                         // now, with no random spread.
-                        DateTime nextTime2 = DateTime.UtcNow;
-                        nextTime2 = nextTime2.AddDays(int.Parse(deviceHeartbeatConfVO.cycle));
+                        DateTime nextTime = DateTime.UtcNow;
+                        nextTime = nextTime.AddDays(int.Parse(deviceHeartbeatConfVO.cycle));
 
-                        SetHeartBeat(nextTime2);
+                        SetHeartBeat(nextTime);
                     }
 
-                    Response result2 = new Response();
-                    result2.resultCode = "0";
-                    Access_Torken = "";
-                    return result2;
+                    Response response = new Response();
+                    response.resultCode = "0";
+                    Access_Token = "";
+                    return response;
                 }
                 else
                 {
                     LogManager.Instance.Log("SellOutManager - GetResponsePostAsync - Error - szResponse = " + result.szResponse);
-                    Response result2 = new Response();
+                    Response response = new Response();
 
                     // This is a plain substring test. A body that contains "errorVO" but is not
                     // valid XML makes Deserialize throw, and the reply becomes "7004".
@@ -720,7 +720,7 @@ namespace TalroZa.SellOut
                             if (errorVO.code == "AUTH_2001")
                             {
                                 // expired token
-                                result2.resultCode = "AUTH_2001";
+                                response.resultCode = "AUTH_2001";
                             }
                             else if (errorVO.code == "AUTH_2002")
                             {
@@ -751,11 +751,10 @@ namespace TalroZa.SellOut
                                 }
                                 else
                                 {
-                                    DateTime serverTime = DateTime.UtcNow;
                                     // retryPeriod is read as whole hours added to the device's own
                                     // UtcNow, not to a server time: "6" stores now + 6 hours. A
                                     // non-integer value throws and the reply becomes "7004".
-                                    DateTime retryTime = serverTime.AddHours(int.Parse(errorVO.retryPeriod));
+                                    DateTime retryTime = DateTime.UtcNow.AddHours(int.Parse(errorVO.retryPeriod));
                                     SetRetry(retryTime);
                                     StartRetry();
                                 }
@@ -780,30 +779,30 @@ namespace TalroZa.SellOut
                     // Any failure not handled above becomes "8002": an errorVO with an unlisted
                     // code, or an HTTP error without an errorVO. TryAddDevice then stops and
                     // schedules nothing.
-                    if (string.IsNullOrEmpty(result2.resultCode))
-                        result2.resultCode = "8002";
+                    if (string.IsNullOrEmpty(response.resultCode))
+                        response.resultCode = "8002";
                     if (result.ErrorMessage == "WebException")
-                        result2.resultMessage = "WebException";
+                        response.resultMessage = "WebException";
                     else
-                        result2.resultMessage = result.ErrorMessage;
+                        response.resultMessage = result.ErrorMessage;
 
                     if (string.IsNullOrEmpty(result.szResponse))
                     {
-                        LogManager.Instance.Log("GetResponsePostAsync - " + result2.resultCode + " - " + result2.resultMessage);
+                        LogManager.Instance.Log("GetResponsePostAsync - " + response.resultCode + " - " + response.resultMessage);
                         if (result.ErrorMessage == "The remote server returned an error: NotFound.")
                         {
                             LogManager.Instance.Log("The remote server returned an error: NotFound.");
                         }
                         else if (result.ErrorMessage == System.Net.WebExceptionStatus.RequestCanceled.ToString())
                         {
-                            LogManager.Instance.Log("GetResponsePostAsync - " + result2.resultCode + " - " + result2.resultMessage);
+                            LogManager.Instance.Log("GetResponsePostAsync - " + response.resultCode + " - " + response.resultMessage);
                         }
                         else
                         {
                             LogManager.Instance.Log("GetResponsePostAsync - result.ErrorMessage == else");
                         }
                     }
-                    return result2;
+                    return response;
                 }
             }
             catch (WebException ex)
@@ -811,22 +810,22 @@ namespace TalroZa.SellOut
                 // A WebException, or any other failure such as a parse error above, becomes
                 // "7004". TryAddDevice tries again within its four attempts.
                 LogManager.Instance.Log("GetResponsePostAsync - WebException = " + ex.Message.ToString());
-                Response result2 = new Response();
-                result2.resultCode = "7004";
-                result2.resultMessage = ex.Message;
+                Response response = new Response();
+                response.resultCode = "7004";
+                response.resultMessage = ex.Message;
 
-                LogManager.Instance.Log("GetResponsePostAsync - " + result2.resultCode + " - " + result2.resultMessage);
-                return result2;
+                LogManager.Instance.Log("GetResponsePostAsync - " + response.resultCode + " - " + response.resultMessage);
+                return response;
             }
             catch (Exception ex)
             {
                 LogManager.Instance.Log("GetResponsePostAsync - Exception = " + ex.Message.ToString());
-                Response result2 = new Response();
-                result2.resultCode = "7004";
-                result2.resultMessage = ex.Message;
+                Response response = new Response();
+                response.resultCode = "7004";
+                response.resultMessage = ex.Message;
 
-                LogManager.Instance.Log("GetResponsePostAsync - " + result2.resultCode + " - " + result2.resultMessage);
-                return result2;
+                LogManager.Instance.Log("GetResponsePostAsync - " + response.resultCode + " - " + response.resultMessage);
+                return response;
             }
         }
 
