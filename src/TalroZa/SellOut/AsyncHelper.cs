@@ -60,7 +60,7 @@ namespace TalroZa.SellOut
 
                                 if (httpResponse != null)
                                 {
-                                    using (StreamReader sr = new StreamReader((httpResponse.GetResponseStream())))
+                                    using (StreamReader sr = new StreamReader(httpResponse.GetResponseStream()))
                                     {
                                         retVal.szResponse = sr.ReadToEnd();
                                     }
@@ -89,7 +89,7 @@ namespace TalroZa.SellOut
                                 LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - WebException1 = " + webEx.Message);
                                 retVal.IsError = true;
 
-                                retVal.ErrorMessage = webEx.Message.ToString();
+                                retVal.ErrorMessage = webEx.Message;
                                 
                                 // With a protocol error the server response is still there, so its
                                 // token and body are kept for the caller even though IsError is
@@ -109,7 +109,7 @@ namespace TalroZa.SellOut
                                             SellOutManager.Instance.Access_Token = errResp.Headers["access_token"];
                                         }
 
-                                        using (StreamReader sr = new StreamReader((errResp.GetResponseStream())))
+                                        using (StreamReader sr = new StreamReader(errResp.GetResponseStream()))
                                         {
                                             retVal.szResponse = sr.ReadToEnd();
                                         }
@@ -124,7 +124,7 @@ namespace TalroZa.SellOut
                             {
                                 LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - Exception = " + ex.Message);
                                 retVal.IsError = true;
-                                retVal.ErrorMessage = ex.Message.ToString();
+                                retVal.ErrorMessage = ex.Message;
                             }
                             // This runs on every path, including exceptions, so WaitOne below
                             // cannot hang on a failure inside the callback.
@@ -142,7 +142,7 @@ namespace TalroZa.SellOut
                         LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - WebException2 = " + webEx.Message);
                         retVal.IsError = true;
                         
-                        retVal.ErrorMessage = webEx.Message.ToString();
+                        retVal.ErrorMessage = webEx.Message;
                         if (webEx.Response != null)
                         {
                             HttpWebResponse errResp = webEx.Response as HttpWebResponse;
@@ -158,7 +158,7 @@ namespace TalroZa.SellOut
                                     SellOutManager.Instance.Access_Token = errResp.Headers["access_token"];
                                 }
 
-                                using (StreamReader sr = new StreamReader((errResp.GetResponseStream())))
+                                using (StreamReader sr = new StreamReader(errResp.GetResponseStream()))
                                 {
                                     retVal.szResponse = sr.ReadToEnd();
                                 }
@@ -173,7 +173,7 @@ namespace TalroZa.SellOut
                     catch (Exception exc)
                     {
                         retVal.IsError = true;
-                        retVal.ErrorMessage = exc.Message.ToString();
+                        retVal.ErrorMessage = exc.Message;
                     }
                 });
 
@@ -186,7 +186,7 @@ namespace TalroZa.SellOut
             {
                 retVal.IsError = true;
 
-                retVal.ErrorMessage = ex.Message.ToString();
+                retVal.ErrorMessage = ex.Message;
                 return retVal;
             }
         }
@@ -298,13 +298,13 @@ namespace TalroZa.SellOut
                         {
                             retVal.IsError = true;
 
-                            retVal.ErrorMessage = ex.Message.ToString();
+                            retVal.ErrorMessage = ex.Message;
                         }
                         catch (Exception ex)
                         {
                             retVal.IsError = true;
 
-                            retVal.ErrorMessage = ex.Message.ToString();
+                            retVal.ErrorMessage = ex.Message;
                         }
                         allDone.Set();
                     }, httpRequest);//비동기 호출 Async
@@ -316,13 +316,13 @@ namespace TalroZa.SellOut
             {
                 retVal.IsError = true;
 
-                retVal.ErrorMessage = ex.Message.ToString();
+                retVal.ErrorMessage = ex.Message;
             }
             catch (Exception ex)
             {
                 retVal.IsError = true;
 
-                retVal.ErrorMessage = ex.Message.ToString();
+                retVal.ErrorMessage = ex.Message;
             }
             return retVal;
         }
@@ -340,7 +340,7 @@ namespace TalroZa.SellOut
                     HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(uri);
                     httpRequest.Method = "GET";
                     // The Authorization header holds the full request URI.
-                    httpRequest.Headers["Authorization"] = uri.ToString();
+                    httpRequest.Headers["Authorization"] = uri;
 
                     httpRequest.BeginGetResponse((r) =>
                     {

@@ -254,7 +254,7 @@ namespace TalroZa.SellOut
                         // compared. The hash must be computed exactly as in SetAdded. A different
                         // device number or hash value makes the device count as not added, so it
                         // registers again.
-                        if (values[1] == SellOut.SellOutData.Instance.GetDeviceUniqueNumber().GetHashCode().ToString())
+                        if (values[1] == SellOutData.Instance.GetDeviceUniqueNumber().GetHashCode().ToString())
                         {
                             result = true;
                         }
@@ -274,7 +274,7 @@ namespace TalroZa.SellOut
             {
                 // DateTime.Now gives the local date. It is informational only, since IsAdded
                 // ignores the part before '_'.
-                string value = DateTime.Now.ToString("yyyyMMdd") + "_" + SellOut.SellOutData.Instance.GetDeviceUniqueNumber().GetHashCode();
+                string value = DateTime.Now.ToString("yyyyMMdd") + "_" + SellOutData.Instance.GetDeviceUniqueNumber().GetHashCode();
                 RegistryHelper.SetValue(RegistryHive.LocalMachine, "IsAdded", value, RegistryValueKind.String, @"Software\Quavilor\QuavilorSettings");
             }
             catch (Exception ex)
@@ -322,16 +322,8 @@ namespace TalroZa.SellOut
             DateTime result = new DateTime(1970, 1, 1);
             try
             {
-                string resultValue = "";
-                string value = RegistryHelper.GetStringValue(RegistryHive.LocalMachine, "HeartBeat", @"Software\Quavilor\QuavilorSettings");
-                if (string.IsNullOrEmpty(value) == false)
-                {
-                    resultValue = value;
-                }
-                else
-                {
-                    return result;
-                }
+                string resultValue = RegistryHelper.GetStringValue(RegistryHive.LocalMachine, "HeartBeat", @"Software\Quavilor\QuavilorSettings");
+                if (string.IsNullOrEmpty(resultValue)) { return result; }
 
                 // 20160101 0000
                 if (long.Parse(resultValue) > 201600000000)
@@ -410,7 +402,7 @@ namespace TalroZa.SellOut
             try
             {
                 LogManager.Instance.Log("SellOutManager - HeartBeatTimer_Elapsed");
-                Timer timer = (sender as Timer);
+                Timer timer = sender as Timer;
                 timer.Stop();
                 StartHeartBeat();
             }
@@ -443,16 +435,8 @@ namespace TalroZa.SellOut
             DateTime result = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             try
             {
-                string resultValue = "";
-                string value = RegistryHelper.GetStringValue(RegistryHive.LocalMachine, "Retry", @"Software\Quavilor\QuavilorSettings");
-                if (string.IsNullOrEmpty(value) == false)
-                {
-                    resultValue = value;
-                }
-                else
-                {
-                    return result;
-                }
+                string resultValue = RegistryHelper.GetStringValue(RegistryHive.LocalMachine, "Retry", @"Software\Quavilor\QuavilorSettings");
+                if (string.IsNullOrEmpty(resultValue)) { return result; }
 
                 // 20160101 0000
                 if (long.Parse(resultValue) > 201600000000)
@@ -508,7 +492,7 @@ namespace TalroZa.SellOut
             try
             {
                 LogManager.Instance.Log("SellOutManager - RetryTimer_Elapsed");
-                Timer timer = (sender as Timer);
+                Timer timer = sender as Timer;
                 timer.Stop();
                 TryAddDevice();
             }
@@ -524,7 +508,7 @@ namespace TalroZa.SellOut
             {
                 LogManager.Instance.Log("SellOutManager - AddDevice - Start - isHeartBeat = " + isHeartBeat.ToString());
 
-                DeviceVO deviceVO = SellOut.SellOutData.Instance.GetSellOutData();
+                DeviceVO deviceVO = SellOutData.Instance.GetSellOutData();
                 // null stops TryAddDevice's loop without scheduling anything.
                 if (string.IsNullOrEmpty(deviceVO.uniqueNumber)) return null;
 
@@ -595,8 +579,7 @@ namespace TalroZa.SellOut
 
                 #endregion
 
-                var result = await GetResponsePostAsync(httpRequest, null);
-                return result;
+                return await GetResponsePostAsync(httpRequest, null);
             }
             catch (Exception ex)
             {
@@ -793,7 +776,7 @@ namespace TalroZa.SellOut
                         {
                             LogManager.Instance.Log("The remote server returned an error: NotFound.");
                         }
-                        else if (result.ErrorMessage == System.Net.WebExceptionStatus.RequestCanceled.ToString())
+                        else if (result.ErrorMessage == WebExceptionStatus.RequestCanceled.ToString())
                         {
                             LogManager.Instance.Log("GetResponsePostAsync - " + response.resultCode + " - " + response.resultMessage);
                         }
@@ -809,7 +792,7 @@ namespace TalroZa.SellOut
             {
                 // A WebException, or any other failure such as a parse error above, becomes
                 // "7004". TryAddDevice tries again within its four attempts.
-                LogManager.Instance.Log("GetResponsePostAsync - WebException = " + ex.Message.ToString());
+                LogManager.Instance.Log("GetResponsePostAsync - WebException = " + ex.Message);
                 Response response = new Response();
                 response.resultCode = "7004";
                 response.resultMessage = ex.Message;
@@ -819,7 +802,7 @@ namespace TalroZa.SellOut
             }
             catch (Exception ex)
             {
-                LogManager.Instance.Log("GetResponsePostAsync - Exception = " + ex.Message.ToString());
+                LogManager.Instance.Log("GetResponsePostAsync - Exception = " + ex.Message);
                 Response response = new Response();
                 response.resultCode = "7004";
                 response.resultMessage = ex.Message;
