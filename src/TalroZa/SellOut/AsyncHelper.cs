@@ -76,7 +76,7 @@ namespace TalroZa.SellOut
                                         retVal.IsError = true;
                                     }
 
-                                    // Sub 24 - 시스템 서비스에서도 Access Token 받아와서 사용
+                                    // 시스템 서비스에서도 Access Token 받아와서 사용
                                     SellOutManager.Instance.Access_Token = httpResponse.Headers["access_token"];
                                     // Setting the event here fires early, but the unconditional
                                     // Set after the catch blocks is what releases the wait on
@@ -103,7 +103,7 @@ namespace TalroZa.SellOut
                                             String.Format("HttpPostAsync - WebException1 - StatusCode = {0:D}, Description = {1}.",
                                             errResp.StatusCode, errResp.StatusDescription));
 
-                                        // Sub 24 - 시스템 서비스에서도 Access Token 받아와서 사용
+                                        // 시스템 서비스에서도 Access Token 받아와서 사용
                                         if (errResp.Headers["access_token"] != null)
                                         {
                                             SellOutManager.Instance.Access_Token = errResp.Headers["access_token"];
@@ -152,7 +152,7 @@ namespace TalroZa.SellOut
                                     String.Format("HttpPostAsync - WebException2 - StatusCode = {0:D}, Description = {1}.",
                                     errResp.StatusCode, errResp.StatusDescription));
 
-                                // Sub 24 - 시스템 서비스에서도 Access Token 받아와서 사용
+                                // 시스템 서비스에서도 Access Token 받아와서 사용
                                 if (errResp.Headers["access_token"] != null)
                                 {
                                     SellOutManager.Instance.Access_Token = errResp.Headers["access_token"];
