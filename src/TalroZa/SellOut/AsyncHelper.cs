@@ -6,6 +6,7 @@ using System.Threading;
 using System.IO.IsolatedStorage;
 using System.IO;
 using System.Xml.Serialization;
+using LogManagerNameSpace;
 
 namespace TalroZa.SellOut
 {
@@ -86,7 +87,7 @@ namespace TalroZa.SellOut
                             }
                             catch (WebException webEx)
                             {
-                                LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - WebException1 = " + webEx.Message);
+                                LogManager.Instance.Log("HttpPostAsync - WebException1 = " + webEx.Message);
                                 retVal.IsError = true;
 
                                 retVal.ErrorMessage = webEx.Message;
@@ -99,7 +100,7 @@ namespace TalroZa.SellOut
                                     HttpWebResponse errResp = webEx.Response as HttpWebResponse;
                                     if (errResp != null)
                                     {
-                                        LogManagerNameSpace.LogManager.Instance.Log(
+                                        LogManager.Instance.Log(
                                             String.Format("HttpPostAsync - WebException1 - StatusCode = {0:D}, Description = {1}.",
                                             errResp.StatusCode, errResp.StatusDescription));
 
@@ -117,12 +118,12 @@ namespace TalroZa.SellOut
                                 }
                                 else
                                 {
-                                    LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - WebException1 - ex.Response = null");
+                                    LogManager.Instance.Log("HttpPostAsync - WebException1 - ex.Response = null");
                                 }
                             }
                             catch (Exception ex)
                             {
-                                LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - Exception = " + ex.Message);
+                                LogManager.Instance.Log("HttpPostAsync - Exception = " + ex.Message);
                                 retVal.IsError = true;
                                 retVal.ErrorMessage = ex.Message;
                             }
@@ -139,7 +140,7 @@ namespace TalroZa.SellOut
                     }
                     catch (WebException webEx)
                     {
-                        LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - WebException2 = " + webEx.Message);
+                        LogManager.Instance.Log("HttpPostAsync - WebException2 = " + webEx.Message);
                         retVal.IsError = true;
                         
                         retVal.ErrorMessage = webEx.Message;
@@ -148,7 +149,7 @@ namespace TalroZa.SellOut
                             HttpWebResponse errResp = webEx.Response as HttpWebResponse;
                             if (errResp != null)
                             {
-                                LogManagerNameSpace.LogManager.Instance.Log(
+                                LogManager.Instance.Log(
                                     String.Format("HttpPostAsync - WebException2 - StatusCode = {0:D}, Description = {1}.",
                                     errResp.StatusCode, errResp.StatusDescription));
 
@@ -166,7 +167,7 @@ namespace TalroZa.SellOut
                         }
                         else
                         {
-                            LogManagerNameSpace.LogManager.Instance.Log("HttpPostAsync - WebException2 - ex.Response = null");
+                            LogManager.Instance.Log("HttpPostAsync - WebException2 - ex.Response = null");
                         }
 
                     }
@@ -371,7 +372,7 @@ namespace TalroZa.SellOut
                         {
                             // A download or storage failure is logged and makes the method
                             // return null, so a non-null result means the file was written.
-                            LogManagerNameSpace.LogManager.Instance.Log("HttpGetFileAsync - " + ex.Message);
+                            LogManager.Instance.Log("HttpGetFileAsync - " + ex.Message);
                             retVal.IsError = true;
                         }
                         allDone.Set();
